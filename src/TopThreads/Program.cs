@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using NDesk.Options;
+using Mono.Options;
 
 namespace TopThreads
 {

@@ -62,7 +62,7 @@ namespace TopThreads
         {
             Console.WriteLine("{0,20}\t{1}\t{2}\t{3,10}\t{4,8}\t{5,8}\t{6,20}\t{7,20}\t{8,20}\t{9}\t{10}", "Process", "PId", "TId", "State", "CPU", "CPUDiff", "OSUser", "ORAUser", "Program", "SID", "Serial#");
             // A lines value of 0 prints every thread.
-            for (int i=0;i<tlist.Count && (lines==0 || i<=lines);i++)
+            for (int i=0;i<tlist.Count && (lines==0 || i<lines);i++)
             {
                 Thread t = tlist[i];
                 Console.WriteLine("{0,20}\t{1}\t{2}\t{3,10}\t{4,8:F0}\t{5,8:F2}\t{6,20}\t{7,20}\t{8,20}\t{9}\t{10}", t.ProcessName, t.ProcessId, t.ThreadId, t.ThreadState, t.ThreadCPU, t.ThreadCPUDiff, t.OSUserName, t.OraUserName, t.Program, t.SID, t.SerialNr);
