@@ -47,17 +47,19 @@ namespace TopThreads
 
             OSUserName = OraUserName = Program = SID = SerialNr = "";
 
-            OdbcCommand cmd = new OdbcCommand("select s.osuser, s.username, s.program, s.sid, s.\"SERIAL#\" from v$session s, v$process p where s.paddr = p.addr and p.spid = ?", con);
-            cmd.Parameters.AddWithValue("spid", ThreadId.ToString());
-            using (OdbcDataReader r = cmd.ExecuteReader())
+            using (OdbcCommand cmd = new OdbcCommand("select s.osuser, s.username, s.program, s.sid, s.\"SERIAL#\" from v$session s, v$process p where s.paddr = p.addr and p.spid = ?", con))
             {
-                if (r.Read())
+                cmd.Parameters.AddWithValue("spid", ThreadId.ToString());
+                using (OdbcDataReader r = cmd.ExecuteReader())
                 {
-                    OSUserName = r[0].ToString();
-                    OraUserName = r[1].ToString();
-                    Program = r[2].ToString();
-                    SID = r[3].ToString();
-                    SerialNr = r[4].ToString();
+                    if (r.Read())
+                    {
+                        OSUserName = r[0].ToString();
+                        OraUserName = r[1].ToString();
+                        Program = r[2].ToString();
+                        SID = r[3].ToString();
+                        SerialNr = r[4].ToString();
+                    }
                 }
             }
         }
