@@ -14,8 +14,7 @@ namespace TopThreads
             int delay = 3;
             bool help = false;
 
-            // Number options go through Convert.ToInt32, so text that is not a number throws while
-            // Parse runs.
+            // Number options are typed, so text that is not a number gives an OptionException.
             OptionSet p = new OptionSet() {
                 { "m|machine=",  "threads from remote machine",
                    v => tlist.machine = v},
@@ -28,19 +27,19 @@ namespace TopThreads
                 { "t",  "top mode with refresh", 
                    v => loop = true},
                 { "l|lines=",  "show n lines", 
-                   v => tlist.lines = Convert.ToInt32(v)},
+                   (int v) => tlist.lines = v},
                 { "r|refresh=",  "refresh timer (seconds)", 
-                   v => delay = Convert.ToInt32(v)},
+                   (int v) => delay = v},
                 { "x|sort=", "sort 1 (cpu total), 2 (cpu diff), 3 (procname), 4 (threadid)",
-                   v => tlist.Sort = Convert.ToInt32(v)},
+                   (int v) => tlist.Sort = v},
                 { "h",   "help",
                    v => help = true},
             };
 
             try
             {
-                // Only OptionException is caught here; other errors from the option handlers are
-                // not.
+                // Only OptionException is caught here, which includes a number option whose value
+                // is not a number.
                 p.Parse(args);
             }
             catch (OptionException e)

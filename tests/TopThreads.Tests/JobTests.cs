@@ -109,6 +109,7 @@ namespace TopThreads.Tests
         {
             Assert.Contains(Run("-h"), l => l.Contains("-x, --sort=VALUE"));
             Assert.Equal(new[] { "Missing required value for option '-l'.", "Try `greet --help' for more information." }, Run("-l"));
+            Assert.Equal("Try `greet --help' for more information.", Run("-x", "abc")[1]);
         }
 
         [Fact]
