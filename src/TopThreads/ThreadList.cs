@@ -145,6 +145,7 @@ namespace TopThreads
                         }
                     }
                 }
+                p.Dispose();
             }
         }
     }
