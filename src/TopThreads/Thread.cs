@@ -30,8 +30,20 @@ namespace TopThreads
             ThreadId = t.Id;
             ThreadState = t.ThreadState.ToString();
 
+            // A thread that ended after the process list was read has no CPU time left to read;
+            // it is marked like the other ended threads.
+            double cpu;
+            try
+            {
+                cpu = t.TotalProcessorTime.TotalSeconds;
+            }
+            catch (InvalidOperationException)
+            {
+                ThreadState = "!REMOVED!";
+                return;
+            }
+
             // A new entry starts from 0, so its first difference is the whole CPU time.
-            double cpu = t.TotalProcessorTime.TotalSeconds;
             ThreadCPUDiff = cpu - ThreadCPU;
             ThreadCPU = cpu;
         }
