@@ -113,8 +113,7 @@ namespace TopThreads
                 // Both filters are exact matches, and an empty filter lets everything through.
                 if (proc_filter == "" || proc_filter == p.ProcessName)
                 {
-                    ProcessThreadCollection tc = p.Threads;
-                    foreach (System.Diagnostics.ProcessThread t in tc)
+                    foreach (ProcessThread t in p.Threads)
                     {
                         if (state_filter == "" || state_filter==t.ThreadState.ToString())
                         {
