@@ -10,7 +10,7 @@ using Xunit;
 namespace TopThreads.Tests
 {
     /// <summary>
-    /// Each job of JOBS.md through the built program, started as "dotnet TopThreads.dll ...".
+    /// What a user does with the program, run as "dotnet TopThreads.dll ...".
     /// </summary>
     public class JobTests : IDisposable
     {
